@@ -23,6 +23,16 @@ public sealed partial class HashRelayApiException : Exception {
     public string? Raw { get; }
 
     /// <summary>
+    /// The message is the error envelope's, else the HTTP status.
+    /// </summary>
+    public HashRelayApiException(HttpStatusCode status, ApiError? error, string? raw)
+        : base(error?.Message ?? $"HTTP {(int)status} {status}") {
+        Status = status;
+        Error = error;
+        Raw = raw;
+    }
+
+    /// <summary>
     /// Forbidden counts here as well, so callers treat both 401 and 403 as a credential problem.
     /// </summary>
     public bool IsUnauthorized =>
