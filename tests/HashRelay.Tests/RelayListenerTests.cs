@@ -67,9 +67,8 @@ public class RelayListenerTests {
     }
 
     [Fact]
-    public async Task A_config_with_no_key_is_refused() {
-        await using StandIn server = await StandIn.StartAsync();
-        RelayConfig config = new() { Server = server.Uri.ToString(), ApiKey = " " };
+    public void A_config_with_no_key_is_refused() {
+        RelayConfig config = new() { Server = "http://127.0.0.1:9", ApiKey = " " };
 
         Assert.Throws<InvalidOperationException>(() => new RelayListener(config, "linux", "1.0.0"));
     }
