@@ -26,11 +26,11 @@ public sealed class NotificationHub(RelayState state, IHubContext<NotificationHu
         return response;
     }
 
-    public IReadOnlyList<string> Subscribe(string[] tags) => Change(ep => ep.Tags.Concat(tags).ToList());
+    public IReadOnlyList<string> Subscribe(string[] tags) => Change(ep => ep.Tags.Concat(tags));
 
     public IReadOnlyList<string> Unsubscribe(string[] tags) {
         IReadOnlyList<string> removed = Normalize(tags);
-        return Change(ep => ep.Tags.Except(removed).ToList());
+        return Change(ep => ep.Tags.Except(removed));
     }
 
     public void Ack(Guid deliveryId) {
