@@ -61,7 +61,7 @@ public sealed class RelayListener : IAsyncDisposable {
         _hello = new HelloRequest(config.EndpointId, config.DeviceName, platform, agentVersion);
 
         // The leading slash is trimmed so the hub path stays relative to ServerUri.
-        Uri hubUrl = new(config.ServerUri, "/hubs/notifications".TrimStart('/'));
+        Uri hubUrl = new(config.ServerUri, HubMethods.Path.TrimStart('/'));
         IHubConnectionBuilder builder = new HubConnectionBuilder()
             .WithUrl(hubUrl, o => {
                 // The key is read on every connect, so a key changed in this config object takes
@@ -77,9 +77,9 @@ public sealed class RelayListener : IAsyncDisposable {
             builder.ConfigureLogging(l => l.Services.AddSingleton(loggerFactory));
         _hub = builder.Build();
 
-        _hub.On<NotificationMessage>("NotificationReceived", m => NotificationReceived?.Invoke(m));
-        _hub.On<string>("CredentialRevoked", reason => CredentialRevoked?.Invoke(reason));
-        _hub.On<IReadOnlyList<string>>("SubscriptionsChanged", t => SubscriptionsChanged?.Invoke(t));
+        _hub.On<NotificationMessage>(HubMethods.NotificationReceived, m => NotificationReceived?.Invoke(m));
+        _hub.On<string>(HubMethods.CredentialRevoked, reason => CredentialRevoked?.Invoke(reason));
+        _hub.On<IReadOnlyList<string>>(HubMethods.SubscriptionsChanged, t => SubscriptionsChanged?.Invoke(t));
         _hub.Reconnecting += ex => { Set(ListenerState.Reconnecting, ex); return Task.CompletedTask; };
         // A reconnect may land on a different server connection, so Hello is sent again to
         // re-register the endpoint.
@@ -133,7 +133,7 @@ public sealed class RelayListener : IAsyncDisposable {
         try {
             // Hello failures are recorded on the current state, not thrown, so a connection stays
             // usable without registration.
-            HelloResponse hello = await _hub.InvokeAsync<HelloResponse>("Hello", _hello, ct);
+            HelloResponse hello = await _hub.InvokeAsync<HelloResponse>(HubMethods.Hello, _hello, ct);
             LastHello = hello;
             Registered?.Invoke(hello);
         } catch (Exception ex) when (ex is not OperationCanceledException) {
@@ -142,16 +142,16 @@ public sealed class RelayListener : IAsyncDisposable {
     }
 
     public Task<IReadOnlyList<string>> SubscribeAsync(IEnumerable<string> tags, CancellationToken ct = default)
-        => _hub.InvokeAsync<IReadOnlyList<string>>("Subscribe", tags.ToArray(), ct);
+        => _hub.InvokeAsync<IReadOnlyList<string>>(HubMethods.Subscribe, tags.ToArray(), ct);
 
     public Task<IReadOnlyList<string>> UnsubscribeAsync(IEnumerable<string> tags, CancellationToken ct = default)
-        => _hub.InvokeAsync<IReadOnlyList<string>>("Unsubscribe", tags.ToArray(), ct);
+        => _hub.InvokeAsync<IReadOnlyList<string>>(HubMethods.Unsubscribe, tags.ToArray(), ct);
 
     public async Task AckAsync(Guid deliveryId) {
         try {
             // Dropped silently while disconnected; the acknowledgement is not queued.
             if (_hub.State == HubConnectionState.Connected)
-                await _hub.SendAsync("Ack", deliveryId);
+                await _hub.SendAsync(HubMethods.Ack, deliveryId);
         } catch {
             // Best-effort.
         }
