@@ -77,9 +77,8 @@ public sealed class HashRelayApi : IDisposable {
         => GetAsync<MeResponse>("api/v1/me", ct);
 
     public async Task<PublishResult> PublishAsync(PublishRequest request, CancellationToken ct = default) {
-        HttpResponseMessage res = await _http.PostAsJsonAsync("api/v1/notifications", request, Json, ct);
-        using (res)
-            return await ReadAsync<PublishResult>(res, ct);
+        using HttpResponseMessage res = await _http.PostAsJsonAsync("api/v1/notifications", request, Json, ct);
+        return await ReadAsync<PublishResult>(res, ct);
     }
 
     public async Task<ImageUploadResult> UploadImageAsync(ReadOnlyMemory<byte> bytes, string contentType, CancellationToken ct = default) {
@@ -110,44 +109,39 @@ public sealed class HashRelayApi : IDisposable {
 
     public async Task<EndpointInfo> RegisterEndpointAsync(string endpointId, RegisterEndpointRequest request, CancellationToken ct = default) {
         // The endpoint id is escaped so slashes or spaces in it cannot change the route.
-        HttpResponseMessage res = await _http.PutAsJsonAsync($"api/v1/endpoints/{Uri.EscapeDataString(endpointId)}", request, Json, ct);
-        using (res)
-            return await ReadAsync<EndpointInfo>(res, ct);
+        using HttpResponseMessage res = await _http.PutAsJsonAsync($"api/v1/endpoints/{Uri.EscapeDataString(endpointId)}", request, Json, ct);
+        return await ReadAsync<EndpointInfo>(res, ct);
     }
 
     public Task<SubscriptionsResponse> GetSubscriptionsAsync(string endpointId, CancellationToken ct = default)
         => GetAsync<SubscriptionsResponse>($"api/v1/endpoints/{Uri.EscapeDataString(endpointId)}/subscriptions", ct);
 
     public async Task<SubscriptionsResponse> ReplaceSubscriptionsAsync(string endpointId, IEnumerable<string> tags, CancellationToken ct = default) {
-        HttpResponseMessage res = await _http.PutAsJsonAsync(
+        using HttpResponseMessage res = await _http.PutAsJsonAsync(
             $"api/v1/endpoints/{Uri.EscapeDataString(endpointId)}/subscriptions",
             new SubscriptionsRequest(tags.ToList()), Json, ct);
-        using (res)
-            return await ReadAsync<SubscriptionsResponse>(res, ct);
+        return await ReadAsync<SubscriptionsResponse>(res, ct);
     }
 
     public async Task<SubscriptionsResponse> AddSubscriptionsAsync(string endpointId, IEnumerable<string> tags, CancellationToken ct = default) {
-        HttpResponseMessage res = await _http.PostAsJsonAsync(
+        using HttpResponseMessage res = await _http.PostAsJsonAsync(
             $"api/v1/endpoints/{Uri.EscapeDataString(endpointId)}/subscriptions",
             new SubscriptionsRequest(tags.ToList()), Json, ct);
-        using (res)
-            return await ReadAsync<SubscriptionsResponse>(res, ct);
+        return await ReadAsync<SubscriptionsResponse>(res, ct);
     }
 
     public async Task<SubscriptionsResponse> RemoveSubscriptionsAsync(string endpointId, IEnumerable<string> tags, CancellationToken ct = default) {
         // Each tag becomes a repeated tags= pair, for example tags=a&tags=b. An empty list leaves
         // a trailing "?" with no tags.
         string query = string.Join("&", tags.Select(t => "tags=" + Uri.EscapeDataString(t)));
-        HttpResponseMessage res = await _http.DeleteAsync(
+        using HttpResponseMessage res = await _http.DeleteAsync(
             $"api/v1/endpoints/{Uri.EscapeDataString(endpointId)}/subscriptions?{query}", ct);
-        using (res)
-            return await ReadAsync<SubscriptionsResponse>(res, ct);
+        return await ReadAsync<SubscriptionsResponse>(res, ct);
     }
 
     private async Task<T> GetAsync<T>(string path, CancellationToken ct) {
-        HttpResponseMessage res = await _http.GetAsync(path, ct);
-        using (res)
-            return await ReadAsync<T>(res, ct);
+        using HttpResponseMessage res = await _http.GetAsync(path, ct);
+        return await ReadAsync<T>(res, ct);
     }
 
     private static async Task<T> ReadAsync<T>(HttpResponseMessage res, CancellationToken ct) {
