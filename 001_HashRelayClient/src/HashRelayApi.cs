@@ -7,7 +7,7 @@ using HashRelay.Contracts;
 namespace HashRelay.Client;
 
 /// <summary>Thrown when the server returns an error envelope instead of a success payload.</summary>
-public sealed partial class HashRelayApiException : Exception {
+public sealed class HashRelayApiException : Exception {
     /// <summary>
     /// Carries the HTTP status even when the body could not be parsed as an error envelope.
     /// </summary>
